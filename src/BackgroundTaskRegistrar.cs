@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Windows.ApplicationModel.Background;
 using Windows.Storage;
-using Windows.Security.ExchangeActiveSyncProvisioning;
 using System.Threading.Tasks;
 using Instrumentation;
 using AppCore;

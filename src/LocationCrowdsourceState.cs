@@ -1,0 +1,8 @@
+namespace DataTypes
+{
+    public enum LocationCrowdsourceState
+    {
+        NotOptedIn,
+        Enabled
+    }
+}
