@@ -50,9 +50,8 @@ namespace BackgroundTasks
                     var currentAppVersion = Helper.AppVersionString;
                     string registeredAppVersion = ApplicationData.Current.LocalSettings.Values[BackgroundTaskRegisteredAppVersionSettingName] as string;
 
-                    // An empty stored version is left alone, so the stored version is written only
-                    // here, after a version change.
-                    if (!string.IsNullOrWhiteSpace(registeredAppVersion) && currentAppVersion != registeredAppVersion)
+                    // A missing stored version counts as a change, so a fresh install stores it too.
+                    if (currentAppVersion != registeredAppVersion)
                     {
                         // The app is being updated. Remove the previously created tasks with existing entry points.
                         ApplicationData.Current.LocalSettings.Values[BackgroundTaskRegisteredAppVersionSettingName] = currentAppVersion;
@@ -79,7 +78,7 @@ namespace BackgroundTasks
                         backgroundAccessStatus = await BackgroundExecutionManager.RequestAccessAsync();
                     }
 
-                    if (backgroundAccessStatus == BackgroundAccessStatus.Unspecified || backgroundAccessStatus == BackgroundAccessStatus.Denied)
+                    if (backgroundAccessStatus == BackgroundAccessStatus.Unspecified || backgroundAccessStatus == BackgroundAccessStatus.Denied || backgroundAccessStatus == BackgroundAccessStatus.DeniedByUser || backgroundAccessStatus == BackgroundAccessStatus.DeniedBySystemPolicy)
                     {
                         MapsEventSource.Log.TraceBackgroundTaskRegistrationBlocked($"Background access status: {backgroundAccessStatus}");
                         return;

@@ -39,11 +39,10 @@ namespace BackgroundTasks
 
                 MapsEventSource.Log.TraceBackgroundTaskStart(taskName);
 
-                // Hooked before the deferral exists, so a cancel raised in this window would reach
-                // Done with the deferral from an earlier run, or with null on a fresh instance.
-                taskInstance.Canceled += taskInstance_Canceled;
-
                 this.deferral = taskInstance.GetDeferral();
+
+                // Hooked once the deferral exists, so a cancel always reaches Done with it.
+                taskInstance.Canceled += taskInstance_Canceled;
 
                 LocationCrowdsourcing.DevicePowerHelper.CheckForPowerUsageMetricsReset();
 

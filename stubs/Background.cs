@@ -114,7 +114,9 @@ namespace Windows.ApplicationModel.Background
     {
         Unspecified,
         AlwaysAllowed,
-        Denied
+        Denied,
+        DeniedBySystemPolicy,
+        DeniedByUser
     }
 
     public static class BackgroundExecutionManager

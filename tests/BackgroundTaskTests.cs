@@ -65,9 +65,10 @@ namespace Tests
         }
 
         [Fact]
-        public void AnotherStoredAppVersionRemovesAccessAndADeniedRequestRegistersNothing()
+        public void AFreshInstallStoresTheAppVersionAndAnotherStoredOneRemovesAccessAndADeniedRequestRegistersNothing()
         {
             Launch(optedIn: true, liveTileOn: false);
+            Assert.Equal(Helper.AppVersionString, this.settings["BackgroundTasksRegisteredAppVersion"]);
             this.settings["BackgroundTasksRegisteredAppVersion"] = "0.0.0.1";
             BackgroundExecutionManager.AccessAnswer = BackgroundAccessStatus.Denied;
 
