@@ -6,7 +6,7 @@ namespace LocationCrowdsourcing
 {
     public static class GeofenceManager
     {
-        private const string LocationCrowdsourceGeofenceId = "LocationCrowdsourceGeofence";
+        internal const string LocationCrowdsourceGeofenceId = "LocationCrowdsourceGeofence";
 
         private const string LiveTileGeofenceId = "LiveTileGeofence";
 

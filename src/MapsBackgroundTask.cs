@@ -64,7 +64,7 @@ namespace BackgroundTasks
                         // One geofence trigger serves every geofence, so the Geofence task acts
                         // only when a report names the crowdsource geofence. ReadReports is called
                         // once here and its reports are not read again.
-                        if (GeofenceMonitor.Current.ReadReports().FirstOrDefault(report => report.Geofence.Id == "LocationCrowdsourceGeofence") != null)
+                        if (GeofenceMonitor.Current.ReadReports().FirstOrDefault(report => report.Geofence.Id == LocationCrowdsourcing.GeofenceManager.LocationCrowdsourceGeofenceId) != null)
                         {
                             if (isLocationCrowdsourcingActivated != null && (bool)isLocationCrowdsourcingActivated)
                             {
